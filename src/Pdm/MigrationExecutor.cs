@@ -191,7 +191,7 @@ namespace VaultMigrate.Pdm
                     node.Reason = result.Note;
                     return;
                 }
-                node.Step = result.CheckedIn ? ExecStep.Copied : ExecStep.AddedToVault;
+                node.Step = result.CheckedIn ? ExecStep.CheckedIn : ExecStep.AddedToVault;
                 node.Note = result.Note;
                 _ctx.Info("OK  " + node.FileName + " → " + node.TargetFolderFullPath +
                     (node.RewrittenRefCount > 0 ? $" ({node.RewrittenRefCount} referans)" : ""));

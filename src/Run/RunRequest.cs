@@ -137,7 +137,7 @@ namespace VaultMigrate.Run
             var sb = new System.Text.StringBuilder();
             void Line(string key, object value) => sb.Append(Sofa.Core.Localization.L.T(key)).Append(": ").Append(value).Append('\n');
             Line("VM.Set.SourceKind", Sofa.Core.Localization.L.T("VM.Opt.SourceKind." + s.SourceKind));
-            Line("VM.Set.SourceRoot", s.SourceVaultRoot + (s.SourceKind == SourceKind.Pdm && s.SourceVaultName.Length > 0 ? "  [" + s.SourceVaultName + "]" : ""));
+            Line("VM.Set.SourceRoot", s.SourceVaultRoot + (s.SourceKind == SourceKind.Vault && s.SourceVaultName.Length > 0 ? "  [" + s.SourceVaultName + "]" : ""));
             Line("VM.Set.TargetRoot", s.TargetVaultRoot + (s.TargetVaultName.Length > 0 ? "  [" + s.TargetVaultName + "]" : ""));
             Line("VM.Set.InputMode", Sofa.Core.Localization.L.T("VM.Opt.InputMode." + s.InputMode));
             if (s.InputMode == InputMode.Folder)

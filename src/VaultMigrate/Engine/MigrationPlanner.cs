@@ -217,7 +217,7 @@ namespace VaultMigrate.Engine
 
             // ---- 6. a per-entry status line, once the per-node result lists are final
             foreach (var entry in entries.Where(x => x.Found))
-                _ctx.Item(entry.Status == EntryStatus.Ready ? ResultStatus.Ok : ResultStatus.Warning,
+                _ctx.Item(entry.Status == EntryStatus.Ready ? ResultStatus.Ok : ResultStatus.Warn,
                           Label(entry),
                           L.F("VM.Run.EntrySummary", entry.NodeCount, entry.CopiedCount, entry.SkippedCount, entry.ErrorCount, entry.UnresolvedRefCount));
 
@@ -390,7 +390,7 @@ namespace VaultMigrate.Engine
             if (pn.OwningEntry == null && string.IsNullOrEmpty(pn.TargetFolderFullPath) && pn.Action == NodeAction.Copy)
             {
                 pn.Kind = NodeKind.Part;
-                pn.TargetFolderFullPath = _s.PartsLayout == PartLayoutMode.Mirror ? _s.PartLibraryFullPath : parent.TargetFolderFullPath;
+                pn.TargetFolderFullPath = _s.PartsLayout == PartsLayout.ByProject ? _s.PartLibraryFullPath : parent.TargetFolderFullPath;
                 pn.TargetFileName = c.Name;
             }
             Link(parent, pn, originItem, depth);

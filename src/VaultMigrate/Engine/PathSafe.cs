@@ -89,5 +89,26 @@ namespace VaultMigrate.Engine
             string s = new string(raw.Trim().Select(c => invalid.Contains(c) ? '_' : c).ToArray());
             return s.TrimEnd('.', ' ');
         }
+
+        const string InvalidNameChars = "<>:\"/\\|?*";
+
+        static bool IsInvalidNameChar(char c) => c < 32 || InvalidNameChars.IndexOf(c) >= 0;
+
+        /// <summary>Windows file-name rules whatever the OS: not blank, no forbidden or control characters,
+        /// no trailing dot or space.</summary>
+        public static bool IsValidFileName(string name)
+        {
+            if (string.IsNullOrWhiteSpace(name)) return false;
+            return !name.Any(IsInvalidNameChar) && !name.EndsWith(".") && !name.EndsWith(" ");
+        }
+
+        /// <summary>What makes a name invalid, for messages: the offending characters.</summary>
+        public static string DescribeInvalidChars(string name)
+        {
+            var bad = (name ?? "").Where(IsInvalidNameChar).Distinct()
+                .Select(c => c < 32 ? "0x" + ((int)c).ToString("X2") : "'" + c + "'").ToList();
+            if (!string.IsNullOrEmpty(name) && (name.EndsWith(".") || name.EndsWith(" "))) bad.Add("'" + name[name.Length - 1] + "' (end)");
+            return bad.Count > 0 ? string.Join(" ", bad) : "\"" + name + "\"";
+        }
     }
 }

@@ -204,7 +204,7 @@ public partial class MainWindow : SofaWindow
 
         // Ayarlardan bitmeden de sorun ve uyarıları göster — kullanıcı Ayarlar'a
         // girmeden neyin eksik olduğunu bilemiyordu.
-        var problems = _settings.Validate(forApply: false, requireInput: false);
+        var problems = _settings.Validate(forApply: false, checkDisk: false);
         var hints = _settings.Warnings();
         SettingsWarnText.Text = string.Join("\n",
             problems.Select(x => "• " + x).Concat(hints.Select(x => "⚠ " + x)));
@@ -277,7 +277,7 @@ public partial class MainWindow : SofaWindow
         { Msg.Info(L.T("VM.Main.SelectList")); return; }
 
         // Eksik ayar istemciye takılıp kalmasın — doğrula, net mesaj ver.
-        var problems = _settings.Validate(forApply: !preview, requireInput: true);
+        var problems = _settings.Validate(forApply: !preview, checkDisk: true);
         if (problems.Count > 0)
         {
             Msg.Warn(L.T("VM.Val.Header") + "\n\n• " + string.Join("\n• ", problems));

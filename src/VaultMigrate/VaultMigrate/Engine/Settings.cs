@@ -45,7 +45,7 @@ namespace VaultMigrate.Engine
         /// <summary>Son yüklenen liste dosyasının tam yolu.</summary>
         public string LastListPath { get; set; } = "";
 
-        public InputMode InputMode { get; set; } = InputMode.Excel;
+        public InputMode InputMode { get; set; } = InputMode.List;
 
         // ── Excel liste okuma ──
         public string SheetName { get; set; } = "";
@@ -223,7 +223,7 @@ namespace VaultMigrate.Engine
             if (!string.IsNullOrWhiteSpace(SourceVaultRoot) && SourceVaultRoot.Equals(TargetVaultRoot, StringComparison.OrdinalIgnoreCase))
                 p.Add(Sofa.Core.Localization.L.T("VM.Val.SameRoot"));
             if (NeedsPartLibrary && string.IsNullOrWhiteSpace(PartLibraryPath)) p.Add(Sofa.Core.Localization.L.T("VM.Val.PartLibrary"));
-            if (InputMode == InputMode.Excel && string.IsNullOrWhiteSpace(ItemColumn)) p.Add(Sofa.Core.Localization.L.T("VM.Val.ItemColumn"));
+            if (InputMode == InputMode.List && string.IsNullOrWhiteSpace(ItemColumn)) p.Add(Sofa.Core.Localization.L.T("VM.Val.ItemColumn"));
             if (InputMode == InputMode.Folder && string.IsNullOrWhiteSpace(SourceFolder)) p.Add(Sofa.Core.Localization.L.T("VM.Val.SourceFolder"));
             if (forApply || SourceKind == SourceKind.Disk)
             {
@@ -236,7 +236,7 @@ namespace VaultMigrate.Engine
         public List<string> Warnings()
         {
             List<string> w = new List<string>();
-            if (InputMode == InputMode.Excel && PrefixMaps.Count == 0) w.Add(Sofa.Core.Localization.L.T("VM.Val.NoPrefixes"));
+            if (InputMode == InputMode.List && PrefixMaps.Count == 0) w.Add(Sofa.Core.Localization.L.T("VM.Val.NoPrefixes"));
             if (ToolboxPrefixes.Count == 0 && ToolboxContains.Count == 0) w.Add(Sofa.Core.Localization.L.T("VM.Val.NoToolbox"));
             if (ExistingTargets == ExistingTargetMode.Rename)
                 w.Add(Sofa.Core.Localization.L.T("VM.Val.RenameNotIdempotent"));
