@@ -20,7 +20,7 @@ namespace VaultMigrate.Pdm
                 Directory.CreateDirectory(reportDir);
                 var w = new StreamWriter(Path.Combine(reportDir, "audit.csv"),
                     append: true, new UTF8Encoding(true)) { AutoFlush = true };
-                if (w.BaseStream.Length == 0)
+                if (w.BaseStream.Length <= w.Encoding.GetPreamble().Length) // AutoFlush ön eki (BOM) hemen yazar
                     w.WriteLine(string.Join(";", new[]
                     {
                         L.T("VM.Rep.Col.Time"), L.T("VM.Rep.Col.File"), L.T("VM.Rep.Col.Kind"),

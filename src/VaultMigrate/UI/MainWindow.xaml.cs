@@ -17,6 +17,7 @@ using Sofa.Core.Localization;
 using Sofa.Core.Logging;
 using Sofa.Core.UI;
 using VaultMigrate.Engine;
+using InputMode = VaultMigrate.Engine.InputMode;
 
 namespace VaultMigrate.UI;
 
@@ -303,8 +304,11 @@ public partial class MainWindow : SofaWindow
         JobRunner.Run((preview ? L.T("VM.Main.Preview") : L.T("VM.Main.Apply")) + " — VaultMigrate",
             job =>
             {
-                var win = System.Windows.Application.Current?.Windows.OfType<JobWindow>().LastOrDefault();
+                System.Windows.Application.Current?.Dispatcher.Invoke(() =>   // pencereler yalnız arayüz iş parçacığında okunur
+                {
+                var win = System.Windows.Application.Current.Windows.OfType<JobWindow>().LastOrDefault();
                 if (win != null) req.OwnerHwnd = new System.Windows.Interop.WindowInteropHelper(win).Handle.ToInt32();
+                });
                 using var ctx = new JobRunContext(job);
                 req.ReportDirCreated = dir => ctx.AttachRunLog(System.IO.Path.Combine(dir, "run.log"));
                 report = VaultMigrate.Run.MigrationRun.Execute(req, ctx);
