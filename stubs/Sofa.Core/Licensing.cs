@@ -51,7 +51,7 @@ namespace Sofa.Core.Licensing
                 File.WriteAllText(TrialFile, first.ToString("o", CultureInfo.InvariantCulture));
             }
             int left = TrialDays - (int)Math.Floor((DateTime.UtcNow - first.ToUniversalTime()).TotalDays);
-            State = left > 0 ? LicenseState.Trial : LicenseState.Expired;
+            State = left > 0 && left <= TrialDays ? LicenseState.Trial : LicenseState.Expired;   // a clock set back ends it too
             DaysLeft = Math.Max(0, Math.Min(TrialDays, left));
         }
 
