@@ -11,12 +11,12 @@ namespace VaultMigrate.Tests
     /// <summary>Preview and Apply through MigrationRun.Execute, against stand-in PDM views and disk folders.</summary>
     public class RunTests
     {
-        /// <summary>A100 (listed) uses P1, B200 (listed), a Toolbox bolt, a missing part and a virtual part; it has a
+        /// <summary>A100 (listed) uses P1, B200 (listed), a Toolbox bolt, two missing parts and a virtual part; it has a
         /// drawing and a PDF. B200 uses P2, which the target already holds elsewhere.</summary>
         internal static string Project(Sandbox sb)
         {
             sb.Write(sb.S("Proj\\A100.sldasm"), "ref " + sb.S("Proj\\P1.sldprt"), "ref " + sb.S("Proj\\B200.sldasm"),
-                "ref " + sb.S("SOLIDWORKS Data\\browser\\bolt.sldprt"), "ref " + sb.S("Proj\\gone.sldprt"), "vref " + sb.S("Proj\\Inner.sldprt"));
+                "ref " + sb.S("SOLIDWORKS Data\\browser\\bolt.sldprt"), "ref " + sb.S("Proj\\gone.sldprt"), "ref " + sb.S("Proj\\gone2.sldprt"), "vref " + sb.S("Proj\\Inner.sldprt"));
             sb.Write(sb.S("Proj\\A100.slddrw"), "ref " + sb.S("Proj\\A100.sldasm"));
             sb.Write(sb.S("Proj\\A100.pdf"));
             sb.Write(sb.S("Proj\\B200.sldasm"), "ref " + sb.S("Proj\\P2.sldprt"));
@@ -53,7 +53,7 @@ namespace VaultMigrate.Tests
             Is("Inner.sldprt", NodeAction.SkipVirtual, null, NodeKind.Virtual);
             Is("A100.slddrw", NodeAction.Copy, sb.T("Alpha"), NodeKind.Drawing);
             Is("A100.pdf", NodeAction.Copy, sb.T("Alpha"), NodeKind.Derivative);
-            Assert.Equal("gone.sldprt", r.Plan.UnresolvedRefs.Single().MissingFileName);
+            Assert.Equal(new[] { "gone.sldprt", "gone2.sldprt" }, r.Plan.UnresolvedRefs.Select(u => u.MissingFileName).ToArray());
             Assert.True(r.Plan.Entries.All(e => e.Found));
 
             string html = File.ReadAllText(Path.Combine(r.ReportDir, "report.html"));

@@ -90,7 +90,8 @@ namespace VaultMigrate.Pdm
                 {
                     IEdmReference5 child = root.GetNextChild(pos);
                     if (child == null) continue;
-                    if (!seen.Add(PdmSearch.SafeInt(() => child.FileID))) continue; // aynı dosya birden çok kez gelebilir
+                    int fid = PdmSearch.SafeInt(() => child.FileID);
+                    if (fid != 0 && !seen.Add(fid)) continue; // aynı dosya birden çok kez gelebilir
                     list.Add(ToChildRef(child));
                 }
             }
