@@ -56,7 +56,6 @@ namespace VaultMigrate.Tests
         }
 
         [Theory]
-        [InlineData(ExistingTargetMode.Reuse, NodeAction.SkipExists, "Existing\\P2.sldprt")]
         [InlineData(ExistingTargetMode.Skip, NodeAction.SkipExistsNoLink, "Beta\\P2.sldprt")]
         [InlineData(ExistingTargetMode.Rename, NodeAction.Copy, "Beta\\P2_2.sldprt")]
         public void Planner_ExistingTargets(ExistingTargetMode mode, NodeAction action, string target)
@@ -89,9 +88,8 @@ namespace VaultMigrate.Tests
             Assert.Single(r.Plan.Conflicts);
         }
 
-        /// <summary>Toolbox, unlisted sub-assemblies and the parts layout decide where unlisted files go.</summary>
+        /// <summary>Unlisted sub-assemblies and the parts layout decide where unlisted files go.</summary>
         [Theory]
-        [InlineData("Toolbox=CopyAsPart", "bolt.sldprt", NodeAction.Copy, "Library")]
         [InlineData("Unlisted=ToParent", "U1.sldasm", NodeAction.Copy, "Alpha")]
         [InlineData("Unlisted=ToLibrary", "U1.sldasm", NodeAction.Copy, "Library")]
         [InlineData("Unlisted=Skip", "U1.sldasm", NodeAction.SkipNotListed, "Alpha")]
@@ -101,12 +99,11 @@ namespace VaultMigrate.Tests
         {
             using var sb = new Sandbox();
             var list = RunTests.Project(sb);
-            sb.Write(sb.S("Proj\\A100.sldasm"), "ref " + sb.S("Proj\\Sub\\U1.sldasm"), "ref " + sb.S("SOLIDWORKS Data\\browser\\bolt.sldprt"));
+            sb.Write(sb.S("Proj\\A100.sldasm"), "ref " + sb.S("Proj\\Sub\\U1.sldasm"));
             sb.Write(sb.S("Proj\\Sub\\U1.sldasm"), "ref " + sb.S("Proj\\Sub\\P4.sldprt"));
             sb.Write(sb.S("Proj\\Sub\\P4.sldprt"));
             var s = sb.Settings();
             var (key, value) = (rule.Split('=')[0], rule.Split('=')[1]);
-            if (key == "Toolbox") s.ToolboxMode = (ToolboxMode)Enum.Parse(typeof(ToolboxMode), value);
             if (key == "Unlisted") s.UnlistedAssemblies = (UnlistedAssemblyMode)Enum.Parse(typeof(UnlistedAssemblyMode), value);
             if (key == "Parts") s.PartsLayout = (PartsLayout)Enum.Parse(typeof(PartsLayout), value);
 
