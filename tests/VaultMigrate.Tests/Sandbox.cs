@@ -7,13 +7,15 @@ using Sofa.Core.UI;
 using VaultMigrate.Engine;
 using VaultMigrate.Run;
 
+// The tests share PdmViews.txt and the settings file, so they run one at a time.
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
 namespace VaultMigrate.Tests
 {
     /// <summary>A temp folder with a source and a target PDM view (registered with the stand-in), stand-in SOLIDWORKS
     /// files, the settings that point at them, and a context that keeps the run's log.</summary>
     internal sealed class Sandbox : IRunContext, IDisposable
     {
-        private static readonly object ViewsGate = new object();
         public const string DmKey = "TEST-DM-KEY";
 
         public readonly string Root, Source, Target, SourceName, TargetName;
@@ -30,11 +32,8 @@ namespace VaultMigrate.Tests
             Directory.CreateDirectory(Target);
             SourceName = "Src" + id;
             TargetName = "Tgt" + id;
-            lock (ViewsGate)
-            {
-                Directory.CreateDirectory(Path.GetDirectoryName(EdmVault5.ViewsFile));
-                File.AppendAllText(EdmVault5.ViewsFile, SourceName + "=" + Source + "\n" + TargetName + "=" + Target + "\n");
-            }
+            Directory.CreateDirectory(Path.GetDirectoryName(EdmVault5.ViewsFile));
+            File.AppendAllText(EdmVault5.ViewsFile, SourceName + "=" + Source + "\n" + TargetName + "=" + Target + "\n");
         }
 
         public string S(string rel) => Source + "\\" + rel;
