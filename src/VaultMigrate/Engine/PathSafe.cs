@@ -1,5 +1,4 @@
 using System;
-using System.IO;
 using System.Linq;
 
 namespace VaultMigrate.Engine
@@ -85,8 +84,7 @@ namespace VaultMigrate.Engine
         public static string SanitizeName(string raw)
         {
             if (string.IsNullOrWhiteSpace(raw)) return "";
-            char[] invalid = Path.GetInvalidFileNameChars();
-            string s = new string(raw.Trim().Select(c => invalid.Contains(c) ? '_' : c).ToArray());
+            string s = new string(raw.Trim().Select(c => IsInvalidNameChar(c) ? '_' : c).ToArray());
             return s.TrimEnd('.', ' ');
         }
 
@@ -94,12 +92,14 @@ namespace VaultMigrate.Engine
 
         static bool IsInvalidNameChar(char c) => c < 32 || InvalidNameChars.IndexOf(c) >= 0;
 
+        static bool HasInvalidEnd(string name) => name.EndsWith(".") || name.EndsWith(" ");
+
         /// <summary>Windows file-name rules whatever the OS: not blank, no forbidden or control characters,
         /// no trailing dot or space.</summary>
         public static bool IsValidFileName(string name)
         {
             if (string.IsNullOrWhiteSpace(name)) return false;
-            return !name.Any(IsInvalidNameChar) && !name.EndsWith(".") && !name.EndsWith(" ");
+            return !name.Any(IsInvalidNameChar) && !HasInvalidEnd(name);
         }
 
         /// <summary>What makes a name invalid, for messages: the offending characters.</summary>
@@ -107,7 +107,7 @@ namespace VaultMigrate.Engine
         {
             var bad = (name ?? "").Where(IsInvalidNameChar).Distinct()
                 .Select(c => c < 32 ? "0x" + ((int)c).ToString("X2") : "'" + c + "'").ToList();
-            if (!string.IsNullOrEmpty(name) && (name.EndsWith(".") || name.EndsWith(" "))) bad.Add("'" + name[name.Length - 1] + "' (end)");
+            if (!string.IsNullOrEmpty(name) && HasInvalidEnd(name)) bad.Add("'" + name[name.Length - 1] + "' (end)");
             return bad.Count > 0 ? string.Join(" ", bad) : "\"" + name + "\"";
         }
     }
