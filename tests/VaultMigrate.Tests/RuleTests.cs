@@ -88,24 +88,27 @@ namespace VaultMigrate.Tests
             Assert.Single(r.Plan.Conflicts);
         }
 
-        /// <summary>Unlisted sub-assemblies and the parts layout decide where unlisted files go.</summary>
+        /// <summary>Unlisted sub-assemblies, the parts layout and the Toolbox mode decide where unlisted files go.</summary>
         [Theory]
         [InlineData("Unlisted=ToParent", "U1.sldasm", NodeAction.Copy, "Alpha")]
         [InlineData("Unlisted=ToLibrary", "U1.sldasm", NodeAction.Copy, "Library")]
         [InlineData("Unlisted=Skip", "U1.sldasm", NodeAction.SkipNotListed, "Alpha")]
         [InlineData("Parts=WithParent", "P4.sldprt", NodeAction.Copy, "Alpha")]
         [InlineData("Parts=ByProject", "P4.sldprt", NodeAction.Copy, "Library")]
+        [InlineData("Toolbox=LeaveUntouched", "bolt.sldprt", NodeAction.SkipToolbox, "")]
+        [InlineData("Toolbox=CopyAsPart", "bolt.sldprt", NodeAction.Copy, "Library")]
         public void Planner_UnlistedFilesFollowTheLayoutRules(string rule, string file, NodeAction action, string folder)
         {
             using var sb = new Sandbox();
             var list = RunTests.Project(sb);
-            sb.Write(sb.S("Proj\\A100.sldasm"), "ref " + sb.S("Proj\\Sub\\U1.sldasm"));
+            sb.Write(sb.S("Proj\\A100.sldasm"), "ref " + sb.S("Proj\\Sub\\U1.sldasm"), "ref " + sb.S("SOLIDWORKS Data\\browser\\bolt.sldprt"));
             sb.Write(sb.S("Proj\\Sub\\U1.sldasm"), "ref " + sb.S("Proj\\Sub\\P4.sldprt"));
             sb.Write(sb.S("Proj\\Sub\\P4.sldprt"));
             var s = sb.Settings();
             var (key, value) = (rule.Split('=')[0], rule.Split('=')[1]);
             if (key == "Unlisted") s.UnlistedAssemblies = (UnlistedAssemblyMode)Enum.Parse(typeof(UnlistedAssemblyMode), value);
             if (key == "Parts") s.PartsLayout = (PartsLayout)Enum.Parse(typeof(PartsLayout), value);
+            if (key == "Toolbox") s.ToolboxMode = (ToolboxMode)Enum.Parse(typeof(ToolboxMode), value);
 
             var r = sb.Run(s, list, preview: true);
             var n = Sandbox.Node(r, file);
@@ -115,7 +118,7 @@ namespace VaultMigrate.Tests
                 Assert.DoesNotContain(r.Plan.Nodes, x => x.FileName == "P4.sldprt");
                 Assert.Contains(r.Plan.UnresolvedRefs, u => u.MissingFileName == "U1.sldasm");
             }
-            else Assert.Equal(sb.T(folder), n.TargetFolderFullPath);
+            else Assert.Equal(folder == "" ? "" : sb.T(folder), n.TargetFolderFullPath);
         }
 
         [Fact]

@@ -96,7 +96,7 @@ namespace VaultMigrate.Tests
             var r = sb.Run(s, list, preview: false);
 
             Assert.True(string.IsNullOrEmpty(r.FatalError), r.FatalError + "\n" + sb);
-            var copied = new[] { "Alpha\\A100.sldasm", "Alpha\\P1.sldprt", "Beta\\B200.sldasm", "Alpha\\A100.slddrw", "Alpha\\A100.pdf", "Library\\bolt.sldprt" };
+            var copied = new[] { "Alpha\\A100.sldasm", "Alpha\\P1.sldprt", "Beta\\B200.sldasm", "Alpha\\A100.slddrw", "Alpha\\A100.pdf" };
             foreach (var f in copied) Assert.True(File.Exists(sb.T(f)), f + "\n" + sb);
             Assert.Equal(copied.Length, r.DoneCount);
             string asm = File.ReadAllText(sb.T("Alpha\\A100.sldasm"));

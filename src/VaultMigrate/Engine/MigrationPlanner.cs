@@ -330,7 +330,7 @@ namespace VaultMigrate.Engine
             {
                 var n = GetOrCreateNode(c.FileId, c.FolderId, c.Name, c.FullPath);
                 n.Kind = NodeKind.Toolbox;
-                if (_s.ToolboxMode == ToolboxMode.Skip)
+                if (_s.ToolboxMode != ToolboxMode.CopyAsPart)
                 {
                     n.Action = NodeAction.SkipToolbox;
                     n.Reason = L.T("VM.Reason.Toolbox");
