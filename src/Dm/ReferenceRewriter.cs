@@ -58,7 +58,8 @@ namespace VaultMigrate.Dm
                 if (properties != null)
                     foreach (var p in properties) doc.SetCustomProperty(p.Name, p.Value ?? "");
 
-                doc.Save();
+                var saved = doc.Save();
+                if (saved != SwDmDocumentSaveError.None) { r.Error = L.F("VM.Dm.SaveFailed", path, saved); return r; }
                 r.Success = true;
             }
             catch (Exception ex)

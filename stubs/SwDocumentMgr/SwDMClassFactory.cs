@@ -5,6 +5,7 @@ using System.IO;
 namespace SolidWorks.Interop.swdocumentmgr
 {
     public enum SwDmDocumentOpenError { None, FileNotFound, FileTypeUnknown }
+    public enum SwDmDocumentSaveError { None, Fail, ReadOnly }
 
     public static class SwDMClassFactory
     {

@@ -74,12 +74,14 @@ namespace SolidWorks.Interop.swdocumentmgr
             _lines.Insert(at, "prop " + name + "=" + value);
         }
 
-        /// <summary>Writes the document back to its file; refused for a read-only document.</summary>
-        public void Save()
+        /// <summary>Writes the document back to its file; the error when it cannot (read-only document, file not writable).</summary>
+        public SwDmDocumentSaveError Save()
         {
             Check();
-            if (_readOnly) throw new InvalidOperationException("Document Manager: " + _path + " was opened read-only and cannot be saved.");
-            File.WriteAllText(_path, string.Join(_newLine, _lines), new UTF8Encoding(false));
+            if (_readOnly) return SwDmDocumentSaveError.ReadOnly;
+            try { File.WriteAllText(_path, string.Join(_newLine, _lines), new UTF8Encoding(false)); }
+            catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException) { return SwDmDocumentSaveError.Fail; }
+            return SwDmDocumentSaveError.None;
         }
 
         public void CloseDoc() => _closed = true;

@@ -88,6 +88,21 @@ namespace VaultMigrate.Tests
             Assert.Single(r.Plan.Conflicts);
         }
 
+        [Fact]
+        public void Planner_SameNameElsewhere_IsNotAliasedOntoTheListedEntry()
+        {
+            using var sb = new Sandbox();
+            sb.Write(sb.S("Proj\\A100.sldasm"), "ref " + sb.S("Other\\B200.sldasm"));
+            sb.Write(sb.S("Proj\\B200.sldasm"));
+            sb.Write(sb.S("Other\\B200.sldasm"));
+            var s = sb.Settings();
+            s.SourceSearchFolder = "Proj";
+            var r = sb.Run(s, sb.List("A100;Alpha", "B200;Beta"), preview: true);
+            var other = r.Plan.Nodes.Single(n => n.SourceFullPath == sb.S("Other\\B200.sldasm"));
+            Assert.Null(other.OwningEntry);
+            Assert.Equal(sb.T("Alpha"), other.TargetFolderFullPath);
+        }
+
         /// <summary>Unlisted sub-assemblies, the parts layout and the Toolbox mode decide where unlisted files go.</summary>
         [Theory]
         [InlineData("Unlisted=ToParent", "U1.sldasm", NodeAction.Copy, "Alpha")]
@@ -154,6 +169,10 @@ namespace VaultMigrate.Tests
             var text = File.ReadAllText(file);
             foreach (var line in new[] { @"ref T:\P\a.sldprt", @"ref T:\P\b.sldprt", @"ref C:\Toolbox\c.sldprt", @"vref C:\Src\e.sldprt", "prop Customer=ACME" })
                 Assert.Contains(line, text);
+
+            // A file that cannot be saved (here: held open by another stream) is not a success.
+            using (new FileStream(file, FileMode.Open, FileAccess.Read, FileShare.Read))
+                Assert.False(new ReferenceRewriter(dm).Rewrite(file, new Dictionary<string, string>(), new Dictionary<string, string>(), p => false, null).Success);
         }
     }
 }

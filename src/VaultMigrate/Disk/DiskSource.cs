@@ -151,7 +151,7 @@ namespace VaultMigrate.Disk
                 bool[] virt;
                 doc = _dm.Open(path, true, out error);
                 var refs = doc == null ? new string[0] : _dm.ReadReferences(doc, out virt).Select((x, i) => (virt.Length > i && virt[i] ? "|V|" : "") + x).ToArray();
-                _refCache[fileId] = refs;
+                if (doc != null) _refCache[fileId] = refs;
                 return refs;
             }
             catch (Exception ex) { error = DmSession.Describe(ex); return new string[0]; }
@@ -197,7 +197,7 @@ namespace VaultMigrate.Disk
             if (_byName.TryGetValue(name, out cands))
             {
                 if (cands.Count == 1) return cands[0];
-                var pick = cands.FirstOrDefault(p => PathSafe.DirectoryName(p).StartsWith(parentDir, StringComparison.OrdinalIgnoreCase));
+                var pick = cands.FirstOrDefault(p => PathSafe.ToRelative(parentDir, PathSafe.DirectoryName(p)) != null);
                 if (pick != null) return pick;
                 _ctx.Warn(string.Format("Referans belirsiz ({0}): {1} aday — {2}", name, cands.Count, string.Join(" | ", cands.Take(5))));
             }

@@ -352,8 +352,8 @@ namespace VaultMigrate.Engine
                 // The same file name can resolve to a *different* file (for
                 // example another project's item number) — that is not the
                 // same file; do not alias it onto the listed entry.
-                var sameFile = !listed.Found || listed.SourceFileId == c.FileId ||
-                               PathSafe.ExtensionLower(listed.SourceFullPath) == c.Extension;
+                var sameFile = !listed.Found || (listed.SourceFileId == c.FileId &&
+                               PathSafe.ExtensionLower(listed.SourceFullPath) == c.Extension);
                 if (sameFile)
                 {
                     var n = GetOrCreateNode(c.FileId, c.FolderId, c.Name, c.FullPath);
@@ -498,7 +498,7 @@ namespace VaultMigrate.Engine
                 var derName = baseName + dotExt;
                 ChildRef found;
                 try { found = _src.FindInFolder(owner.SourceFolderId, derName); }
-                catch { continue; }
+                catch (Exception ex) { _ctx.Warn("Türev dosya aranamadı: " + derName + " — " + ex.Message); continue; }
                 if (found == null || found.FileId == 0) continue;
                 var n = GetOrCreateNode(found.FileId, owner.SourceFolderId, found.Name.Length > 0 ? found.Name : derName,
                     string.IsNullOrEmpty(found.FullPath) ? PathSafe.Combine(PathSafe.DirectoryName(owner.SourceFullPath), derName) : found.FullPath);
