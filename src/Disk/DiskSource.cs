@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-
+using Sofa.Core.Localization;
 using VaultMigrate.Dm;
 using VaultMigrate.Engine;
 using VaultMigrate.Pdm;
@@ -63,7 +63,7 @@ namespace VaultMigrate.Disk
                     List<string> list;
                     if (!_byName.TryGetValue(name, out list)) _byName[name] = list = new List<string>();
                     list.Add(f);
-                    if (++count % 500 == 0) _ctx.Progress(Sofa.Core.Localization.L.F("VM.Disk.Indexing", count), count, 0);
+                    if (++count % 500 == 0) _ctx.Progress(L.F("VM.Disk.Indexing", count), count, 0);
                 }
                 foreach (var d in subs) stack.Push(d);
             }
@@ -117,7 +117,7 @@ namespace VaultMigrate.Disk
         {
             EnsureIndex();
             var res = new LocateResult();
-            if (string.IsNullOrWhiteSpace(itemNo)) { res.Error = Sofa.Core.Localization.L.T("VM.Prob.ItemEmpty"); return res; }
+            if (string.IsNullOrWhiteSpace(itemNo)) { res.Error = L.T("VM.Prob.ItemEmpty"); return res; }
             string item = itemNo;
 
             // Öğe numarası bilinen bir model uzantısıyla bitiyorsa olduğu gibi aranır, değilse her uzantı eklenerek denenir.
@@ -247,7 +247,7 @@ namespace VaultMigrate.Disk
                     if (extensions.Contains(PathSafe.ExtensionLower(f)) && !PathSafe.FileName(f).StartsWith("~$")) list.Add(Located(f));
                 }
             }
-            catch (Exception ex) { error = Sofa.Core.Localization.L.F("VM.Pdm.FolderMissing", folderFullPath) + " " + ex.Message; }
+            catch (Exception ex) { error = L.F("VM.Pdm.FolderMissing", folderFullPath) + " " + ex.Message; }
             return list;
         }
 
@@ -262,12 +262,12 @@ namespace VaultMigrate.Disk
             try
             {
                 Directory.CreateDirectory(stageDir);
-                if (!FileUtil.IsNonEmptyFile(src)) { error = Sofa.Core.Localization.L.F("VM.Disk.SourceEmpty", src); return false; }
+                if (!FileUtil.IsNonEmptyFile(src)) { error = L.F("VM.Disk.SourceEmpty", src); return false; }
                 FileUtil.ClearReadOnly(dst);
                 File.Copy(src, dst, true);
                 FileUtil.ClearReadOnly(dst);
                 if (FileUtil.IsNonEmptyFile(dst)) return true;
-                error = Sofa.Core.Localization.L.F("VM.Exec.ZeroBytes", dst);
+                error = L.F("VM.Exec.ZeroBytes", dst);
             }
             catch (Exception ex) { error = ex.Message; }
             FileUtil.TryDeleteFile(dst);

@@ -20,7 +20,7 @@ namespace VaultMigrate.Engine
             string ext = PathSafe.ExtensionLower(path);
             if (ext == ".xlsx" || ext == ".xlsm")
             {
-                System.Collections.Generic.List<string> sheets = Sofa.Core.Excel.XlsxReader.SheetNames(path);
+                List<string> sheets = XlsxReader.SheetNames(path);
                 if (sheets.Count == 0) listProblems.Add(L.T("VM.Prob.NoSheets"));
                 if (!string.IsNullOrWhiteSpace(s.SheetName))
                 {
@@ -29,7 +29,7 @@ namespace VaultMigrate.Engine
                         listProblems.Add(L.F("VM.Prob.SheetMissing", s.SheetName, string.Join(", ", sheets)));
                 }
             }
-            return FromRows(Sofa.Core.Excel.XlsxReader.Read(path, sheetName), s, listProblems);
+            return FromRows(XlsxReader.Read(path, sheetName), s, listProblems);
         }
 
         /// <summary>Converts raw rows into the list using the settings.</summary>

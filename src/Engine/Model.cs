@@ -1,16 +1,17 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using Sofa.Core.Localization;
 
 namespace VaultMigrate.Engine
 {
     /// <summary>Enum değerlerinin yerelleştirilmiş metinleri.</summary>
     public static class EnumText
     {
-        public static string Text(this NodeAction a) { return Sofa.Core.Localization.L.T("VM.Action." + a); }
-        public static string Text(this NodeKind k) { return Sofa.Core.Localization.L.T("VM.Kind." + k); }
-        public static string Text(this ExecStep s) { return Sofa.Core.Localization.L.T("VM.Step." + s); }
-        public static string Text(this EntryStatus s) { return Sofa.Core.Localization.L.T("VM.Entry." + s); }
+        public static string Text(this NodeAction a) { return L.T("VM.Action." + a); }
+        public static string Text(this NodeKind k) { return L.T("VM.Kind." + k); }
+        public static string Text(this ExecStep s) { return L.T("VM.Step." + s); }
+        public static string Text(this EntryStatus s) { return L.T("VM.Entry." + s); }
     }
 
     // ═════════════════════════════════════════════════════════════════════════

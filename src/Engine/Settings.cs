@@ -84,7 +84,7 @@ namespace VaultMigrate.Engine
         public DuplicateTargetMode DuplicateTargets { get; set; }
         public ExistingTargetMode ExistingTargets { get; set; }
         public bool KeepCheckedOut { get; set; } = false;
-        public string CheckInCommentTemplate { get; set; } = Sofa.Core.Localization.L.Pick("Kasa arası göç ({SourceVault}) — {Date:dd.MM.yyyy HH:mm}", "Vault migration ({SourceVault}) — {Date:yyyy-MM-dd HH:mm}");
+        public string CheckInCommentTemplate { get; set; } = L.Pick("Kasa arası göç ({SourceVault}) — {Date:dd.MM.yyyy HH:mm}", "Vault migration ({SourceVault}) — {Date:yyyy-MM-dd HH:mm}");
         public int MaxPathLength { get; set; } = 240;
 
         // ── Lisans anahtarı (şifreli) ──
@@ -214,21 +214,21 @@ namespace VaultMigrate.Engine
         public List<string> Validate(bool forApply, bool checkDisk = true)
         {
             List<string> p = new List<string>();
-            if (string.IsNullOrWhiteSpace(SourceVaultRoot)) p.Add(Sofa.Core.Localization.L.T("VM.Val.SourceRoot"));
-            if (string.IsNullOrWhiteSpace(TargetVaultRoot)) p.Add(Sofa.Core.Localization.L.T("VM.Val.TargetRoot"));
+            if (string.IsNullOrWhiteSpace(SourceVaultRoot)) p.Add(L.T("VM.Val.SourceRoot"));
+            if (string.IsNullOrWhiteSpace(TargetVaultRoot)) p.Add(L.T("VM.Val.TargetRoot"));
             if (checkDisk && !string.IsNullOrWhiteSpace(SourceVaultRoot) && !Directory.Exists(SourceVaultRoot))
-                p.Add(Sofa.Core.Localization.L.F("VM.Val.SourceRootMissing", SourceVaultRoot));
+                p.Add(L.F("VM.Val.SourceRootMissing", SourceVaultRoot));
             if (checkDisk && !string.IsNullOrWhiteSpace(TargetVaultRoot) && !Directory.Exists(TargetVaultRoot))
-                p.Add(Sofa.Core.Localization.L.F("VM.Val.TargetRootMissing", TargetVaultRoot));
+                p.Add(L.F("VM.Val.TargetRootMissing", TargetVaultRoot));
             if (!string.IsNullOrWhiteSpace(SourceVaultRoot) && SourceVaultRoot.Equals(TargetVaultRoot, StringComparison.OrdinalIgnoreCase))
-                p.Add(Sofa.Core.Localization.L.T("VM.Val.SameRoot"));
-            if (NeedsPartLibrary && string.IsNullOrWhiteSpace(PartLibraryPath)) p.Add(Sofa.Core.Localization.L.T("VM.Val.PartLibrary"));
-            if (InputMode == InputMode.List && string.IsNullOrWhiteSpace(ItemColumn)) p.Add(Sofa.Core.Localization.L.T("VM.Val.ItemColumn"));
-            if (InputMode == InputMode.Folder && string.IsNullOrWhiteSpace(SourceFolder)) p.Add(Sofa.Core.Localization.L.T("VM.Val.SourceFolder"));
+                p.Add(L.T("VM.Val.SameRoot"));
+            if (NeedsPartLibrary && string.IsNullOrWhiteSpace(PartLibraryPath)) p.Add(L.T("VM.Val.PartLibrary"));
+            if (InputMode == InputMode.List && string.IsNullOrWhiteSpace(ItemColumn)) p.Add(L.T("VM.Val.ItemColumn"));
+            if (InputMode == InputMode.Folder && string.IsNullOrWhiteSpace(SourceFolder)) p.Add(L.T("VM.Val.SourceFolder"));
             if (forApply || SourceKind == SourceKind.Disk)
             {
                 // Disk kaynağında okuma için de anahtar gerekir; Vault kaynağında yalnız uygulama için.
-                if (!HasDmKey) p.Add(Sofa.Core.Localization.L.T(forApply ? "VM.Val.DmKey" : "VM.Val.DmKeyDisk"));
+                if (!HasDmKey) p.Add(L.T(forApply ? "VM.Val.DmKey" : "VM.Val.DmKeyDisk"));
             }
             return p;
         }
@@ -236,10 +236,10 @@ namespace VaultMigrate.Engine
         public List<string> Warnings()
         {
             List<string> w = new List<string>();
-            if (InputMode == InputMode.List && PrefixMaps.Count == 0) w.Add(Sofa.Core.Localization.L.T("VM.Val.NoPrefixes"));
-            if (ToolboxPrefixes.Count == 0 && ToolboxContains.Count == 0) w.Add(Sofa.Core.Localization.L.T("VM.Val.NoToolbox"));
+            if (InputMode == InputMode.List && PrefixMaps.Count == 0) w.Add(L.T("VM.Val.NoPrefixes"));
+            if (ToolboxPrefixes.Count == 0 && ToolboxContains.Count == 0) w.Add(L.T("VM.Val.NoToolbox"));
             if (ExistingTargets == ExistingTargetMode.Rename)
-                w.Add(Sofa.Core.Localization.L.T("VM.Val.RenameNotIdempotent"));
+                w.Add(L.T("VM.Val.RenameNotIdempotent"));
             return w;
         }
     }

@@ -26,10 +26,10 @@ namespace VaultMigrate.Pdm
 
         // Çalışma kopyaları geçici bir alanda tutulur.
         private readonly string _stagingRoot = Path.Combine(Path.GetTempPath(), "VeltaVio", "VaultMigrate",
-            "staging-" + System.Guid.NewGuid().ToString("N").Substring(0, 8));
+            "staging-" + Guid.NewGuid().ToString("N").Substring(0, 8));
 
         public MigrationExecutor(MigrationSettings s, IEdmVault5 target, ISourceFetcher fetcher, DmSession dm, int hwnd, IRunContext ctx,
-            System.Collections.Generic.IDictionary<string, string> aliases = null)
+            IDictionary<string, string> aliases = null)
         {
             _s = s; _target = target; _fetcher = fetcher; _dm = dm; _hwnd = hwnd; _ctx = ctx; _resolver = new TargetPathResolver(s); _aliases = aliases;
         }
@@ -203,7 +203,7 @@ namespace VaultMigrate.Pdm
         }
 
         private readonly TargetPathResolver _resolver;
-        private readonly System.Collections.Generic.IDictionary<string, string> _aliases;
+        private readonly IDictionary<string, string> _aliases;
 
         private bool LeaveUntouched(string path) => _s.ToolboxMode == ToolboxMode.LeaveUntouched && _resolver.IsUnderToolbox(path);
 
@@ -221,7 +221,7 @@ namespace VaultMigrate.Pdm
                     default: return null;
                 }
             }).Trim();
-            return comment.Length > 0 ? comment : L.T("VM.Exec.DefaultComment") + " — " + System.DateTime.Now.ToString("g", L.Culture);
+            return comment.Length > 0 ? comment : L.T("VM.Exec.DefaultComment") + " — " + DateTime.Now.ToString("g", L.Culture);
         }
 
         /// <summary>Satır bazlı özet: bir satırdan birden fazla dosya geldiğinde hepsi bitmeden "Tamam" denmez.</summary>

@@ -28,7 +28,7 @@ namespace VaultMigrate.Pdm
             _src = src; _hwnd = hwnd; _ctx = ctx;
         }
 
-        public string PrepareLatest(System.Collections.Generic.IReadOnlyCollection<PlanNode> nodes)
+        public string PrepareLatest(IReadOnlyCollection<PlanNode> nodes)
         {
             if (nodes == null || nodes.Count == 0) return null;
 
@@ -66,7 +66,7 @@ namespace VaultMigrate.Pdm
                 int stale = 0;
                 foreach (PlanNode node in nodes)
                 {
-                    if (node.SourceFileId != 0 && PdmSourceFetcher.LocalFileSize(
+                    if (node.SourceFileId != 0 && LocalFileSize(
                         _src.GetFile(node.SourceFileId), node.SourceFolderId) == 0L) stale++;
                 }
                 if (stale > 0) _ctx.Warn(string.Format(

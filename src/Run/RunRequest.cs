@@ -1,4 +1,9 @@
 using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Text;
+using Sofa.Core.Localization;
+using Sofa.Core.UI;
 using VaultMigrate.Engine;
 
 namespace VaultMigrate.Run
@@ -31,7 +36,7 @@ namespace VaultMigrate.Run
                 SourceVaultRoot = s.SourceVaultRoot,
                 TargetVaultRoot = s.TargetVaultRoot,
                 PartLibraryPath = s.PartLibraryFullPath,
-                ReportDir = ReportWriter.NewRunDir(System.DateTime.Now),
+                ReportDir = ReportWriter.NewRunDir(DateTime.Now),
                 RulesSummary = RulesSummary(s),
                 LicenseNote = req.LicenseNote
             };
@@ -45,10 +50,10 @@ namespace VaultMigrate.Run
                 Pdm.VaultSession.FillMissingVaultNames(s, ctx);
                 // Disk kaynağında kasa adı yoktur; raporda bunu açıkça belirt.
                 report.SourceVaultName = s.SourceKind == SourceKind.Disk
-                    ? Sofa.Core.Localization.L.T("VM.Rep.DiskSource") : s.SourceVaultName;
+                    ? L.T("VM.Rep.DiskSource") : s.SourceVaultName;
                 report.TargetVaultName = s.TargetVaultName;
                 var errs = s.Validate(!req.PreviewOnly, true);
-                if (errs.Count > 0) throw new InvalidOperationException(Sofa.Core.Localization.L.T("VM.Val.Header") + "\r\n• " + string.Join("\r\n• ", errs));
+                if (errs.Count > 0) throw new InvalidOperationException(L.T("VM.Val.Header") + "\r\n• " + string.Join("\r\n• ", errs));
                 foreach (var w in s.Warnings()) { report.Warnings.Add(w); ctx.Warn(w); }
 
                 if (s.HasDmKey) dm = new Dm.DmSession(s.DmLicenseKey);
@@ -58,7 +63,7 @@ namespace VaultMigrate.Run
                     // Kaynak soyutlaması: PDM (varsayılan) ya da disk dosyaları doğrudan.
                     ISourceVault sourceVault;
                     ISourceFetcher fetcher;
-                    System.Collections.Generic.IDictionary<string, string> sourceAliases = null;
+                    IDictionary<string, string> sourceAliases = null;
                     if (s.SourceKind == SourceKind.Disk)
                     {
                         var ds = new Disk.DiskSource(s.SourceVaultRoot, dm, ctx);
@@ -75,8 +80,8 @@ namespace VaultMigrate.Run
                     var target = new Pdm.PdmTargetVault(sess.Target);
 
                     var planner = new MigrationPlanner(s, sourceVault, target, ctx);
-                    var unreadable = new System.Collections.Generic.List<string>();
-                    System.Collections.Generic.List<MigrationEntry> entries;
+                    var unreadable = new List<string>();
+                    List<MigrationEntry> entries;
                     if (s.InputMode == InputMode.Folder)
                     {
                         entries = planner.EntriesFromFolder(unreadable);
@@ -85,7 +90,7 @@ namespace VaultMigrate.Run
                     {
                         entries = ListReader.Read(req.ListPath, s, out unreadable);
                         ctx.Info(string.Format("Liste okundu: {0} satır, {1} sorunlu ({2}).",
-                            entries.Count, System.Linq.Enumerable.Count(entries, e => !e.IsValid), req.ListPath));
+                            entries.Count, entries.Count(e => !e.IsValid), req.ListPath));
                     }
                     var plan = planner.Build(entries, unreadable);
                     report.Plan = plan;
@@ -111,7 +116,7 @@ namespace VaultMigrate.Run
             }
             catch (OperationCanceledException)
             {
-                report.FatalError = Sofa.Core.Localization.L.T("VM.Run.Cancelled");
+                report.FatalError = L.T("VM.Run.Cancelled");
                 ctx.Warn("Koşu iptal edildi.");
                 if (report.Plan != null && !req.PreviewOnly) Pdm.MigrationExecutor.UpdateEntryOutcomes(report.Plan);
             }
@@ -119,14 +124,14 @@ namespace VaultMigrate.Run
             {
                 report.FatalError = ex.Message;
                 ctx.Error("Koşu durdu: " + ex);
-                ctx.Item(Sofa.Core.UI.ResultStatus.Error, Sofa.Core.Localization.L.T("VM.Run.Stopped"), ex.Message);
+                ctx.Item(ResultStatus.Error, L.T("VM.Run.Stopped"), ex.Message);
             }
             finally
             {
                 dm?.Dispose();
-                report.FinishedAt = System.DateTime.Now;
+                report.FinishedAt = DateTime.Now;
                 foreach (var p in ReportWriter.Write(report))
-                    ctx.Item(Sofa.Core.UI.ResultStatus.Error, Sofa.Core.Localization.L.T("VM.Run.Report"), p);
+                    ctx.Item(ResultStatus.Error, L.T("VM.Run.Report"), p);
             }
             return report;
         }
@@ -134,31 +139,31 @@ namespace VaultMigrate.Run
         /// <summary>Ayar kartında gösterilecek kural özeti (raporun da başına yazılır).</summary>
         public static string RulesSummary(MigrationSettings s)
         {
-            var sb = new System.Text.StringBuilder();
-            void Line(string key, object value) => sb.Append(Sofa.Core.Localization.L.T(key)).Append(": ").Append(value).Append('\n');
-            Line("VM.Set.SourceKind", Sofa.Core.Localization.L.T("VM.Opt.SourceKind." + s.SourceKind));
+            var sb = new StringBuilder();
+            void Line(string key, object value) => sb.Append(L.T(key)).Append(": ").Append(value).Append('\n');
+            Line("VM.Set.SourceKind", L.T("VM.Opt.SourceKind." + s.SourceKind));
             Line("VM.Set.SourceRoot", s.SourceVaultRoot + (s.SourceKind == SourceKind.Vault && s.SourceVaultName.Length > 0 ? "  [" + s.SourceVaultName + "]" : ""));
             Line("VM.Set.TargetRoot", s.TargetVaultRoot + (s.TargetVaultName.Length > 0 ? "  [" + s.TargetVaultName + "]" : ""));
-            Line("VM.Set.InputMode", Sofa.Core.Localization.L.T("VM.Opt.InputMode." + s.InputMode));
+            Line("VM.Set.InputMode", L.T("VM.Opt.InputMode." + s.InputMode));
             if (s.InputMode == InputMode.Folder)
             {
-                Line("VM.Set.SourceFolder", s.SourceFolder + (s.SourceFolderRecursive ? " (+)" : "") + " → " + s.FolderModeTargetBase + " [" + Sofa.Core.Localization.L.T("VM.Opt.FolderLayout." + s.FolderModeLayout) + "]");
+                Line("VM.Set.SourceFolder", s.SourceFolder + (s.SourceFolderRecursive ? " (+)" : "") + " → " + s.FolderModeTargetBase + " [" + L.T("VM.Opt.FolderLayout." + s.FolderModeLayout) + "]");
             }
             else
             {
                 Line("VM.Set.Columns", s.ItemColumn + " / " + s.FolderNameColumn + " / " + s.TargetPathColumn + (s.ExtraColumns.Count > 0 ? "  +" + s.ExtraColumns.Count : ""));
-                Line("VM.Set.PrefixMaps", s.PrefixMaps.Count == 0 ? "—" : string.Join("; ", System.Linq.Enumerable.Select(s.PrefixMaps, m => m.From + " → " + (m.To.Length == 0 ? @"\" : m.To))));
+                Line("VM.Set.PrefixMaps", s.PrefixMaps.Count == 0 ? "—" : string.Join("; ", s.PrefixMaps.Select(m => m.From + " → " + (m.To.Length == 0 ? @"\" : m.To))));
             }
             Line("VM.Set.RowFolderTemplate", s.RowFolderTemplate.Length == 0 ? "—" : s.RowFolderTemplate);
-            Line("VM.Set.PartsLayout", Sofa.Core.Localization.L.T("VM.Opt.PartsLayout." + s.PartsLayout) + (s.PartLibraryPath.Length > 0 ? "  (" + s.PartLibraryPath + ")" : ""));
-            Line("VM.Set.Unlisted", Sofa.Core.Localization.L.T("VM.Opt.Unlisted." + s.UnlistedAssemblies));
-            Line("VM.Set.ToolboxMode", Sofa.Core.Localization.L.T("VM.Opt.Toolbox." + s.ToolboxMode) + "  (" + string.Join("; ", System.Linq.Enumerable.Concat(s.ToolboxPrefixes, s.ToolboxContains)) + ")");
-            Line("VM.Set.Drawings", (s.CopyDrawings ? Sofa.Core.Localization.L.T("Common.Yes") : Sofa.Core.Localization.L.T("Common.No")) + "  |  " + string.Join(" ", s.DerivativeExtensions));
-            Line("VM.Set.Duplicates", Sofa.Core.Localization.L.T("VM.Opt.Duplicate." + s.DuplicateTargets));
-            Line("VM.Set.Existing", Sofa.Core.Localization.L.T("VM.Opt.Existing." + s.ExistingTargets));
-            Line("VM.Set.CheckIn", s.KeepCheckedOut ? Sofa.Core.Localization.L.T("VM.Set.KeepCheckedOut") : s.CheckInCommentTemplate);
+            Line("VM.Set.PartsLayout", L.T("VM.Opt.PartsLayout." + s.PartsLayout) + (s.PartLibraryPath.Length > 0 ? "  (" + s.PartLibraryPath + ")" : ""));
+            Line("VM.Set.Unlisted", L.T("VM.Opt.Unlisted." + s.UnlistedAssemblies));
+            Line("VM.Set.ToolboxMode", L.T("VM.Opt.Toolbox." + s.ToolboxMode) + "  (" + string.Join("; ", s.ToolboxPrefixes.Concat(s.ToolboxContains)) + ")");
+            Line("VM.Set.Drawings", (s.CopyDrawings ? L.T("Common.Yes") : L.T("Common.No")) + "  |  " + string.Join(" ", s.DerivativeExtensions));
+            Line("VM.Set.Duplicates", L.T("VM.Opt.Duplicate." + s.DuplicateTargets));
+            Line("VM.Set.Existing", L.T("VM.Opt.Existing." + s.ExistingTargets));
+            Line("VM.Set.CheckIn", s.KeepCheckedOut ? L.T("VM.Set.KeepCheckedOut") : s.CheckInCommentTemplate);
             Line("VM.Set.MaxPath", s.MaxPathLength);
-            Line("VM.Set.DmKey", s.HasDmKey ? Sofa.Core.Localization.L.T("VM.Set.DmKeySet") : Sofa.Core.Localization.L.T("VM.Set.DmKeyMissing"));
+            Line("VM.Set.DmKey", s.HasDmKey ? L.T("VM.Set.DmKeySet") : L.T("VM.Set.DmKeyMissing"));
             return sb.ToString().TrimEnd('\n');
         }
     }

@@ -74,7 +74,7 @@ namespace VaultMigrate.UI
             if (logToApp)
             {
                 if (level.StartsWith("ERROR")) Log.Error(message, null);
-                else if (level.StartsWith("WARN")) Sofa.Core.Logging.Log.Warn(message);
+                else if (level.StartsWith("WARN")) Log.Warn(message);
                 else Log.Info(message);
             }
             try { _runLog?.WriteLine(DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss.fff") + " " + level + " " + message); }

@@ -17,6 +17,7 @@ using Sofa.Core.Localization;
 using Sofa.Core.Logging;
 using Sofa.Core.UI;
 using VaultMigrate.Engine;
+using VaultMigrate.Run;
 using InputMode = VaultMigrate.Engine.InputMode;
 
 namespace VaultMigrate.UI;
@@ -24,7 +25,7 @@ namespace VaultMigrate.UI;
 /// <summary>Ana ekran: giriş, kural özeti, kontrol/önizleme/uygula.</summary>
 public partial class MainWindow : SofaWindow
 {
-    private MigrationSettings _settings;     // MigrationSettings
+    private MigrationSettings _settings;
     private string _lastReportDir;
 
     public MainWindow()
@@ -45,7 +46,7 @@ public partial class MainWindow : SofaWindow
 
     private void Texts()
     {
-        SubtitleText.Text = L.T("VM.Main.Subtitle");   // "VM.Main.Subtitle"
+        SubtitleText.Text = L.T("VM.Main.Subtitle");
         LicenseButton.Content = L.T("Common.License");
         SettingsButton.Content = L.T("VM.Main.Rules");
 
@@ -163,7 +164,7 @@ public partial class MainWindow : SofaWindow
         try
         {
             var ext = PathSafe.ExtensionLower(path);
-            if ((ext == ".xlsx" || ext == ".xlsm") && System.IO.File.Exists(path))
+            if ((ext == ".xlsx" || ext == ".xlsm") && File.Exists(path))
                 foreach (var name in XlsxReader.SheetNames(path)) SheetBox.Items.Add(name);
         }
         catch (Exception ex) { Log.Warn("Sayfa adları okunamadı: " + ex.Message); }
@@ -185,7 +186,7 @@ public partial class MainWindow : SofaWindow
         {
             CollectInputs();
             var path = _settings.LastListPath;
-            if (string.IsNullOrEmpty(path) || !System.IO.File.Exists(path))
+            if (string.IsNullOrEmpty(path) || !File.Exists(path))
             { Msg.Info(L.T("VM.Main.SelectList")); return; }
 
             var entries = ListReader.Read(path, _settings, out var fatal);
@@ -201,7 +202,7 @@ public partial class MainWindow : SofaWindow
 
     private void RefreshRules()
     {
-        RulesText.Text = VaultMigrate.Run.MigrationRun.RulesSummary(_settings);
+        RulesText.Text = MigrationRun.RulesSummary(_settings);
 
         // Ayarlardan bitmeden de sorun ve uyarıları göster — kullanıcı Ayarlar'a
         // girmeden neyin eksik olduğunu bilemiyordu.
@@ -274,7 +275,7 @@ public partial class MainWindow : SofaWindow
     {
         CollectInputs();
         if (_settings.InputMode == InputMode.List &&
-            (string.IsNullOrEmpty(_settings.LastListPath) || !System.IO.File.Exists(_settings.LastListPath)))
+            (string.IsNullOrEmpty(_settings.LastListPath) || !File.Exists(_settings.LastListPath)))
         { Msg.Info(L.T("VM.Main.SelectList")); return; }
 
         // Eksik ayar istemciye takılıp kalmasın — doğrula, net mesaj ver.
@@ -288,7 +289,7 @@ public partial class MainWindow : SofaWindow
         var manager = VmApp.License;
         bool trial = manager.State == LicenseState.Trial;
 
-        VaultMigrate.Run.RunRequest req = new VaultMigrate.Run.RunRequest
+        var req = new RunRequest
         {
             Settings = _settings,
             ListPath = _settings.LastListPath,
@@ -304,14 +305,14 @@ public partial class MainWindow : SofaWindow
         JobRunner.Run((preview ? L.T("VM.Main.Preview") : L.T("VM.Main.Apply")) + " — VaultMigrate",
             job =>
             {
-                System.Windows.Application.Current?.Dispatcher.Invoke(() =>   // pencereler yalnız arayüz iş parçacığında okunur
+                Application.Current?.Dispatcher.Invoke(() =>   // pencereler yalnız arayüz iş parçacığında okunur
                 {
-                var win = System.Windows.Application.Current.Windows.OfType<JobWindow>().LastOrDefault();
-                if (win != null) req.OwnerHwnd = new System.Windows.Interop.WindowInteropHelper(win).Handle.ToInt32();
+                    var win = Application.Current.Windows.OfType<JobWindow>().LastOrDefault();
+                    if (win != null) req.OwnerHwnd = new WindowInteropHelper(win).Handle.ToInt32();
                 });
                 using var ctx = new JobRunContext(job);
-                req.ReportDirCreated = dir => ctx.AttachRunLog(System.IO.Path.Combine(dir, "run.log"));
-                report = VaultMigrate.Run.MigrationRun.Execute(req, ctx);
+                req.ReportDirCreated = dir => ctx.AttachRunLog(Path.Combine(dir, "run.log"));
+                report = MigrationRun.Execute(req, ctx);
             },
             false, new WindowInteropHelper(this).Handle);
 
@@ -331,8 +332,8 @@ public partial class MainWindow : SofaWindow
     private void OpenReport()
     {
         if (string.IsNullOrEmpty(_lastReportDir)) return;
-        var html = System.IO.Path.Combine(_lastReportDir, "report.html");
-        Shell(System.IO.File.Exists(html) ? html : _lastReportDir);
+        var html = Path.Combine(_lastReportDir, "report.html");
+        Shell(File.Exists(html) ? html : _lastReportDir);
     }
 
     private void OnOpenReport(object sender, RoutedEventArgs e) => OpenReport();

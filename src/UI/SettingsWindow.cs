@@ -504,7 +504,7 @@ namespace VaultMigrate.UI
             browse.Click += (s, e) =>
             {
                 // Pass the current value so the picker opens there.
-                var folder = Sofa.Core.UI.FormDialog.PickFolder(tb.Text);
+                var folder = FormDialog.PickFolder(tb.Text);
                 if (folder != null) tb.Text = folder;
             };
             dock.Children.Add(browse);
