@@ -106,24 +106,24 @@ namespace VaultMigrate.Pdm
                     + "arşivdeki son sürüm alınacak.");
 
             // 1. Arşivden sürüm alma.
-            string copyErrorName = null;
+            string copyError = null;
             try
             {
-                object relPath = "";
-                object dummyDest = stageDir.TrimEnd('\\') + "\\";
-                f.GetFileCopy(_hwnd, ref relPath, ref dummyDest, 0, fileName);
+                object versionOrRevision = "";
+                object destFolder = stageDir.TrimEnd('\\') + "\\";
+                f.GetFileCopy(_hwnd, ref versionOrRevision, ref destFolder, 0, fileName);
                 if (FileUtil.IsNonEmptyFile(dest)) { FileUtil.ClearReadOnly(dest); method = MethodArchive; return true; }
                 _ctx.Debug("GetFileCopy dosya üretmedi (" + dest + ") — yerel görünümden denenecek.");
             }
             catch (System.Runtime.InteropServices.COMException ce)
             {
-                copyErrorName = PdmFiles.Describe(ce);
-                _ctx.Warn("GetFileCopy başarısız (" + fileName + "): " + copyErrorName);
+                copyError = PdmFiles.Describe(ce);
+                _ctx.Warn("GetFileCopy başarısız (" + fileName + "): " + copyError);
             }
             catch (Exception ex)
             {
-                copyErrorName = ex.GetType().Name + ": " + ex.Message;
-                _ctx.Warn("GetFileCopy başarısız (" + fileName + "): " + copyErrorName);
+                copyError = ex.GetType().Name + ": " + ex.Message;
+                _ctx.Warn("GetFileCopy başarısız (" + fileName + "): " + copyError);
             }
 
             // 2. Yerel çalışma kopyası — yalnız kaynak check-out'ta değilse.
@@ -144,7 +144,7 @@ namespace VaultMigrate.Pdm
             // İkisi de olmadı — hedefte kalıntı bırakma, sebebi topla.
             FileUtil.TryDeleteFile(dest);
             error = L.T("VM.Exec.ContentFailed")
-                + (copyErrorName == null ? "" : "\r\n" + copyErrorName)
+                + (copyError == null ? "" : "\r\n" + copyError)
                 + "\r\nlocal: " + (string.IsNullOrEmpty(localPath) ? "-" : (File.Exists(localPath) ? localSize.ToString() + " B " : "missing ")
                     + localPath) + " | v" + version + " | locked: " + locked + " | folderId: " + node.SourceFolderId;
             return false;

@@ -20,7 +20,7 @@ namespace VaultMigrate.UI
     public sealed class SettingsWindow : SofaWindow
     {
         private readonly MigrationSettings _s;
-        private readonly Dictionary<string, FrameworkElement> _f =
+        private readonly Dictionary<string, FrameworkElement> _fields =
             new Dictionary<string, FrameworkElement>();
 
         private readonly ObservableCollection<PrefixMap> _prefixes;
@@ -337,9 +337,9 @@ namespace VaultMigrate.UI
         {
             string T(string k)
             {
-                var tb = _f[k] as TextBox;
+                var tb = _fields[k] as TextBox;
                 if (tb != null) return tb.Text;
-                var dp = _f[k] as DockPanel;
+                var dp = _fields[k] as DockPanel;
                 if (dp != null)
                 {
                     var child = dp.Tag as TextBox;
@@ -476,7 +476,7 @@ namespace VaultMigrate.UI
         {
             var tb = new TextBox { Text = value ?? "", Width = width, HorizontalAlignment = HorizontalAlignment.Left };
             Row(sp, labelKey).Children.Add(tb);
-            _f[key] = tb;
+            _fields[key] = tb;
             Hint(sp, hintKey);
         }
 
@@ -491,7 +491,7 @@ namespace VaultMigrate.UI
                 HorizontalAlignment = HorizontalAlignment.Left
             };
             Row(sp, labelKey).Children.Add(tb);
-            _f[key] = tb;
+            _fields[key] = tb;
             Hint(sp, hintKey);
         }
 
@@ -511,7 +511,7 @@ namespace VaultMigrate.UI
             dock.Children.Add(tb);
             dock.Tag = tb;
             Row(sp, labelKey).Children.Add(dock);
-            _f[key] = dock;
+            _fields[key] = dock;
             Hint(sp, hintKey);
         }
 
@@ -522,7 +522,7 @@ namespace VaultMigrate.UI
                 Content = L.T(labelKey), IsChecked = value, Margin = new Thickness(260, 4, 0, 4)
             };
             sp.Children.Add(cb);
-            _f[key] = cb;
+            _fields[key] = cb;
         }
 
         private void Combo<TE>(StackPanel sp, string key, string labelKey, TE value, string optionPrefix)
@@ -538,7 +538,7 @@ namespace VaultMigrate.UI
             if (combo.SelectedItem == null && combo.Items.Count > 0)
                 combo.SelectedIndex = 0;
             Row(sp, labelKey).Children.Add(combo);
-            _f[key] = combo;
+            _fields[key] = combo;
         }
 
         private static DataGrid Grid<T>(ObservableCollection<T> items, double height)
@@ -580,13 +580,13 @@ namespace VaultMigrate.UI
 
         private bool C(string k)
         {
-            var cb = _f[k] as CheckBox;
+            var cb = _fields[k] as CheckBox;
             return cb != null && cb.IsChecked == true;
         }
 
         private TE C<TE>(string k) where TE : struct
         {
-            var combo = _f[k] as ComboBox;
+            var combo = _fields[k] as ComboBox;
             var sel = combo?.SelectedItem as ComboBoxItem;
             return sel?.Tag is TE ? (TE)sel.Tag : default(TE);
         }
