@@ -68,36 +68,36 @@ namespace VaultMigrate.Pdm
             using (var alog = AuditLog.Open(report.ReportDir))
             {
                 int done = 0;
-            foreach (var node in nodes)
-            {
-                _ctx.Check();
-                _ctx.Progress(node.FileName + " → " + node.TargetFolderFullPath, ++done, nodes.Count);
-                var sw = System.Diagnostics.Stopwatch.StartNew();
-                try
+                foreach (var node in nodes)
                 {
-                    ProcessNode(node, folders, adder, rewriter, mapByPath, mapByName);
-                }
-                catch (OperationCanceledException) { throw; }
-                catch (Exception ex)
-                {
-                    node.Step = ExecStep.Error;
-                    node.ErrorText = ex.GetType().Name + ": " + ex.Message;
-                    _ctx.Error("HATA — \"" + node.FileName + "\" işlenemedi\r\n" +
-                        "    kaynak: " + node.SourceFullPath + "\r\n" +
-                        "    hedef : " + node.TargetFullPath + "\r\n" +
-                        $"    üst   : {string.Join(", ", node.ParentNames)}\r\n" +
-                        $"    satır : {string.Join(", ", node.OriginEntryItems)}\r\n" + ex);
-                }
-                finally
-                {
-                    sw.Stop();
-                    node.ElapsedMs = sw.ElapsedMilliseconds;
-                    // Her dosya denetim kaydına anında yazılır ve arayüze bildirilir.
-                    alog.Write(node);
-                    ReportItem(node);
+                    _ctx.Check();
+                    _ctx.Progress(node.FileName + " → " + node.TargetFolderFullPath, ++done, nodes.Count);
+                    var sw = System.Diagnostics.Stopwatch.StartNew();
+                    try
+                    {
+                        ProcessNode(node, folders, adder, rewriter, mapByPath, mapByName);
+                    }
+                    catch (OperationCanceledException) { throw; }
+                    catch (Exception ex)
+                    {
+                        node.Step = ExecStep.Error;
+                        node.ErrorText = ex.GetType().Name + ": " + ex.Message;
+                        _ctx.Error("HATA — \"" + node.FileName + "\" işlenemedi\r\n" +
+                            "    kaynak: " + node.SourceFullPath + "\r\n" +
+                            "    hedef : " + node.TargetFullPath + "\r\n" +
+                            $"    üst   : {string.Join(", ", node.ParentNames)}\r\n" +
+                            $"    satır : {string.Join(", ", node.OriginEntryItems)}\r\n" + ex);
+                    }
+                    finally
+                    {
+                        sw.Stop();
+                        node.ElapsedMs = sw.ElapsedMilliseconds;
+                        // Her dosya denetim kaydına anında yazılır ve arayüze bildirilir.
+                        alog.Write(node);
+                        ReportItem(node);
+                    }
                 }
             }
-            } // alog
 
             FileUtil.TryDeleteDir(_stagingRoot);
             UpdateEntryOutcomes(plan);
@@ -141,10 +141,10 @@ namespace VaultMigrate.Pdm
             try
             {
                 // 3) Referans düzeltme; satırdaki özellik sütunları da kopyaya yazılır.
-                var pkMatch = node.OwningEntry?.ExtraValues.Where(x => x.Kind == ExtraKind.Property).ToList();
-                if (node.NeedsReferenceRewrite || (pkMatch != null && pkMatch.Count > 0))
+                var properties = node.OwningEntry?.ExtraValues.Where(x => x.Kind == ExtraKind.Property).ToList();
+                if (node.NeedsReferenceRewrite || (properties != null && properties.Count > 0))
                 {
-                    var res = rewriter.Rewrite(stagedPath, mapByPath, mapByName, LeaveUntouched, pkMatch);
+                    var res = rewriter.Rewrite(stagedPath, mapByPath, mapByName, LeaveUntouched, properties);
                     node.RewrittenRefCount = res.Rewritten;
                     node.UntouchedRefs.AddRange(res.Untouched.Select(x => "TOOLBOX: " + x));
                     node.UntouchedRefs.AddRange(res.Unresolved.Select(x => L.T("VM.Exec.UnresolvedPrefix") + ": " + x));
