@@ -118,12 +118,11 @@ namespace VaultMigrate.Disk
             EnsureIndex();
             var res = new LocateResult();
             if (string.IsNullOrWhiteSpace(itemNo)) { res.Error = L.T("VM.Prob.ItemEmpty"); return res; }
-            string item = itemNo;
 
             // Öğe numarası bilinen bir model uzantısıyla bitiyorsa olduğu gibi aranır, değilse her uzantı eklenerek denenir.
-            var namesToTry = MigrationEntry.KnownModelExtensions.Contains(PathSafe.ExtensionLower(item))
-                ? new[] { item }
-                : extensions.Select(e => item + e).ToArray();
+            var namesToTry = MigrationEntry.KnownModelExtensions.Contains(PathSafe.ExtensionLower(itemNo))
+                ? new[] { itemNo }
+                : extensions.Select(e => itemNo + e).ToArray();
             foreach (var nm in namesToTry)
             {
                 List<string> hits;
@@ -165,9 +164,7 @@ namespace VaultMigrate.Disk
             var list = new List<ChildRef>();
             var refs = References(fileId, out error);
 
-            string parentDir;
-            string myPath;
-            parentDir = _pathById.TryGetValue(fileId, out myPath) ? PathSafe.DirectoryName(myPath) : "";
+            string parentDir = _pathById.TryGetValue(fileId, out var myPath) ? PathSafe.DirectoryName(myPath) : "";
 
             var seen = new HashSet<int>();
             foreach (var raw in refs)
