@@ -23,34 +23,34 @@ namespace EPDM.Interop.epdm
     {
         private readonly string _root, _path;
 
-        public ViewFolder(string root, string path) { _root = root; _path = Vp.Norm(path); }
+        public ViewFolder(string root, string path) { _root = root; _path = ViewPath.Norm(path); }
 
         public int ID => ViewIds.Of(_path);
-        public string Name => Vp.Name(_path);
+        public string Name => ViewPath.Name(_path);
         public string LocalPath => _path;
 
         public IEdmFile5 GetFile(string fileName)
         {
-            string p = Vp.Find(_path, fileName, false);
+            string p = ViewPath.Find(_path, fileName, false);
             return p == null ? null : new ViewFile(_root, p);
         }
 
         public IEdmFolder5 GetSubFolder(string name)
         {
-            string p = Vp.Find(_path, name, true);
+            string p = ViewPath.Find(_path, name, true);
             return p == null ? null : new ViewFolder(_root, p);
         }
 
         public IEdmFolder5 AddFolder(int parentWnd, string name, object folderData = null)
         {
-            string p = Vp.Combine(_path, name);
+            string p = ViewPath.Combine(_path, name);
             Directory.CreateDirectory(p);
             return new ViewFolder(_root, p);
         }
 
-        public IEdmPos5 GetFirstFilePosition() => new ViewPos(Vp.List(_path, false).Select(p => new ViewFile(_root, p)).ToList());
+        public IEdmPos5 GetFirstFilePosition() => new ViewPos(ViewPath.List(_path, false).Select(p => new ViewFile(_root, p)).ToList());
         public IEdmFile5 GetNextFile(IEdmPos5 pos) => (IEdmFile5)((ViewPos)pos).Next();
-        public IEdmPos5 GetFirstSubFolderPosition() => new ViewPos(Vp.List(_path, true).Select(p => new ViewFolder(_root, p)).ToList());
+        public IEdmPos5 GetFirstSubFolderPosition() => new ViewPos(ViewPath.List(_path, true).Select(p => new ViewFolder(_root, p)).ToList());
         public IEdmFolder5 GetNextSubFolder(IEdmPos5 pos) => (IEdmFolder5)((ViewPos)pos).Next();
 
         /// <summary>Copies each file in under its new name and leaves it checked out (version 0) until UnlockFile.</summary>
@@ -59,8 +59,8 @@ namespace EPDM.Interop.epdm
             for (int i = 0; i < files.Length; i++)
             {
                 string src = files[i].mbsPath;
-                if (!File.Exists(src)) throw Vp.Err("File to add not found: " + src);
-                string dest = Vp.Combine(_path, string.IsNullOrEmpty(files[i].mbsNewName) ? Vp.Name(Vp.Norm(src)) : files[i].mbsNewName);
+                if (!File.Exists(src)) throw ViewPath.Err("File to add not found: " + src);
+                string dest = ViewPath.Combine(_path, string.IsNullOrEmpty(files[i].mbsNewName) ? ViewPath.Name(ViewPath.Norm(src)) : files[i].mbsNewName);
                 File.Copy(src, dest, true);
                 ViewState.Update(_root, dest, s => { s.Version = 0; s.Locked = true; s.Comments.Clear(); s.Vars.Clear(); });
                 files[i].mlFileID = ViewIds.Of(dest);
@@ -72,10 +72,10 @@ namespace EPDM.Interop.epdm
     {
         private readonly string _root, _path;
 
-        public ViewFile(string root, string path) { _root = root; _path = Vp.Norm(path); }
+        public ViewFile(string root, string path) { _root = root; _path = ViewPath.Norm(path); }
 
         public int ID => ViewIds.Of(_path);
-        public string Name => Vp.Name(_path);
+        public string Name => ViewPath.Name(_path);
         public int CurrentVersion => ViewState.Get(_root, _path).Version;
         public bool IsLocked => ViewState.Get(_root, _path).Locked;
 
@@ -84,7 +84,7 @@ namespace EPDM.Interop.epdm
         {
             ViewState.Update(_root, _path, s =>
             {
-                if (!s.Locked) throw Vp.Err(Name + " is not checked out.");
+                if (!s.Locked) throw ViewPath.Err(Name + " is not checked out.");
                 s.Version++;
                 s.Locked = false;
                 s.Comments.Add(comment ?? "");
@@ -102,10 +102,10 @@ namespace EPDM.Interop.epdm
         /// <summary>Copies the current file to a folder (a path ending in '\' or an existing folder) under newName, else to the given path.</summary>
         public void GetFileCopy(int parentWnd, ref object version, ref object destination, int flags, string newName)
         {
-            if (!File.Exists(_path)) throw Vp.Err("Local file missing: " + _path);
+            if (!File.Exists(_path)) throw ViewPath.Err("Local file missing: " + _path);
             string d = Convert.ToString(destination) ?? "";
             bool toFolder = d.EndsWith("\\") || d.EndsWith("/") || Directory.Exists(d);
-            File.Copy(_path, toFolder ? Vp.Combine(d, string.IsNullOrEmpty(newName) ? Name : newName) : d, true);
+            File.Copy(_path, toFolder ? ViewPath.Combine(d, string.IsNullOrEmpty(newName) ? Name : newName) : d, true);
         }
 
         public IEdmReference5 GetReferenceTree(int folderId, int version) => new ViewRef(_root, _path, _path, false);
@@ -123,8 +123,8 @@ namespace EPDM.Interop.epdm
         }
 
         public int FileID => _found == null ? 0 : ViewIds.Of(_found);
-        public int FolderID => _found == null ? 0 : ViewIds.Of(Vp.Dir(_found));
-        public string Name => Vp.Name(_found ?? _stored);
+        public int FolderID => _found == null ? 0 : ViewIds.Of(ViewPath.Dir(_found));
+        public string Name => ViewPath.Name(_found ?? _stored);
         public string FoundPath => _found ?? _stored;
         public IEdmFile5 File => _found == null ? null : new ViewFile(_root, _found);
         public int EdmRefFlags => _virtual ? 2 : 0;
@@ -139,7 +139,7 @@ namespace EPDM.Interop.epdm
 
         /// <summary>The view's model files whose references resolve to this file.</summary>
         public IEdmPos5 GetFirstParentPosition(int version, bool top) => new ViewPos(_found == null ? new List<ViewRef>() :
-            Vp.Walk(_root).Where(p => Vp.IsModel(p) && !p.Equals(_found, StringComparison.OrdinalIgnoreCase)
+            ViewPath.Walk(_root).Where(p => ViewPath.IsModel(p) && !p.Equals(_found, StringComparison.OrdinalIgnoreCase)
                     && Children(_root, p).Any(c => _found.Equals(c._found, StringComparison.OrdinalIgnoreCase)))
                 .Select(p => new ViewRef(_root, p, p, false)).ToList());
 
@@ -150,15 +150,15 @@ namespace EPDM.Interop.epdm
         private static List<ViewRef> Children(string root, string path)
         {
             var list = new List<ViewRef>();
-            if (!Vp.IsModel(path) || !System.IO.File.Exists(path)) return list;
+            if (!ViewPath.IsModel(path) || !System.IO.File.Exists(path)) return list;
             foreach (string raw in System.IO.File.ReadAllLines(path, Encoding.UTF8))
             {
                 string line = raw.Trim();
                 bool isVirtual = line.StartsWith("vref ");
                 if (!isVirtual && !line.StartsWith("ref ")) continue;
-                string stored = Vp.Norm(line.Substring(isVirtual ? 5 : 4));
-                string found = Vp.Rel(root, stored) != null ? Vp.Find(Vp.Dir(stored), Vp.Name(stored), false) : null;
-                list.Add(new ViewRef(root, stored, found ?? Vp.Find(Vp.Dir(path), Vp.Name(stored), false), isVirtual));
+                string stored = ViewPath.Norm(line.Substring(isVirtual ? 5 : 4));
+                string found = ViewPath.Rel(root, stored) != null ? ViewPath.Find(ViewPath.Dir(stored), ViewPath.Name(stored), false) : null;
+                list.Add(new ViewRef(root, stored, found ?? ViewPath.Find(ViewPath.Dir(path), ViewPath.Name(stored), false), isVirtual));
             }
             return list;
         }

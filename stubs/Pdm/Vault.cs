@@ -18,33 +18,33 @@ namespace EPDM.Interop.epdm
         public void LoginAuto(string vaultName, int parentWnd)
         {
             var view = Views().FirstOrDefault(v => v.Key.Equals((vaultName ?? "").Trim(), StringComparison.OrdinalIgnoreCase));
-            if (view.Key == null) throw Vp.Err("No vault view named '" + vaultName + "' is registered in " + ViewsFile);
+            if (view.Key == null) throw ViewPath.Err("No vault view named '" + vaultName + "' is registered in " + ViewsFile);
             _name = view.Key;
             _root = view.Value;
         }
 
         public bool IsLoggedIn => _root != null;
         public string Name => _name;
-        public string RootFolderPath => _root ?? throw Vp.Err("Not logged in to a vault.");
+        public string RootFolderPath => _root ?? throw ViewPath.Err("Not logged in to a vault.");
         public IEdmFolder5 RootFolder => new ViewFolder(RootFolderPath, RootFolderPath);
         public int RootFolderID => ViewIds.Of(RootFolderPath);
 
         public IEdmObject5 GetObject(EdmObjectType type, int id)
         {
             string p = ViewIds.PathOf(id);
-            if (p != null && Vp.Rel(RootFolderPath, p) != null)
+            if (p != null && ViewPath.Rel(RootFolderPath, p) != null)
             {
-                if (type == EdmObjectType.EdmObject_File && File.Exists(p) && Vp.Name(p) != ViewState.FileName)
+                if (type == EdmObjectType.EdmObject_File && File.Exists(p) && ViewPath.Name(p) != ViewState.FileName)
                     return new ViewFile(_root, p);
                 if (type == EdmObjectType.EdmObject_Folder && Directory.Exists(p)) return new ViewFolder(_root, p);
             }
-            throw Vp.Err("No " + type + " with ID " + id + " in vault '" + _name + "'.");
+            throw ViewPath.Err("No " + type + " with ID " + id + " in vault '" + _name + "'.");
         }
 
         public IEdmFolder5 GetFolderFromPath(string path)
         {
-            string p = Vp.Norm(path);
-            return Vp.Rel(RootFolderPath, p) != null && Directory.Exists(p) ? new ViewFolder(_root, p) : null;
+            string p = ViewPath.Norm(path);
+            return ViewPath.Rel(RootFolderPath, p) != null && Directory.Exists(p) ? new ViewFolder(_root, p) : null;
         }
 
         public IEdmSearch5 CreateSearch() => new ViewSearch(this);
@@ -53,8 +53,8 @@ namespace EPDM.Interop.epdm
         {
             string best = null, bestRoot = "";
             foreach (var v in Views())
-                if (Vp.Rel(v.Value, path) != null && v.Value.Length > bestRoot.Length) { best = v.Key; bestRoot = v.Value; }
-            return best ?? throw Vp.Err("'" + path + "' is not inside a registered vault view.");
+                if (ViewPath.Rel(v.Value, path) != null && v.Value.Length > bestRoot.Length) { best = v.Key; bestRoot = v.Value; }
+            return best ?? throw ViewPath.Err("'" + path + "' is not inside a registered vault view.");
         }
 
         public object CreateUtility(EdmUtility type)
@@ -70,7 +70,7 @@ namespace EPDM.Interop.epdm
                 foreach (string line in File.ReadAllLines(ViewsFile))
                 {
                     int eq = line.IndexOf('=');
-                    if (eq > 0) d[line.Substring(0, eq).Trim()] = Vp.Norm(line.Substring(eq + 1));
+                    if (eq > 0) d[line.Substring(0, eq).Trim()] = ViewPath.Norm(line.Substring(eq + 1));
                 }
             return d;
         }
@@ -125,19 +125,19 @@ namespace EPDM.Interop.epdm
         {
             int dirId = ViewIds.Of(dir);
             if (FindFiles)
-                foreach (string p in Vp.List(dir, false).Where(Match))
+                foreach (string p in ViewPath.List(dir, false).Where(Match))
                 {
                     var f = new ViewFile(_vault.RootFolderPath, p);
                     _hits.Add(new ViewHit(f.ID, f.Name, dirId, p, f.CurrentVersion, (int)new FileInfo(p).Length));
                 }
-            foreach (string d in Vp.List(dir, true))
+            foreach (string d in ViewPath.List(dir, true))
             {
-                if (FindFolders && Match(d)) _hits.Add(new ViewHit(ViewIds.Of(d), Vp.Name(d), dirId, d, 0, 0));
+                if (FindFolders && Match(d)) _hits.Add(new ViewHit(ViewIds.Of(d), ViewPath.Name(d), dirId, d, 0, 0));
                 if (Recursive) Collect(d);
             }
         }
 
-        private bool Match(string path) => string.IsNullOrEmpty(FileName) || Vp.Name(path).Equals(FileName, StringComparison.OrdinalIgnoreCase);
+        private bool Match(string path) => string.IsNullOrEmpty(FileName) || ViewPath.Name(path).Equals(FileName, StringComparison.OrdinalIgnoreCase);
     }
 
     internal sealed class ViewHit : IEdmSearchResult5
@@ -165,7 +165,7 @@ namespace EPDM.Interop.epdm
         {
             lock (Ids)
             {
-                string p = Vp.Norm(path);
+                string p = ViewPath.Norm(path);
                 int id;
                 if (!Ids.TryGetValue(p, out id)) { Paths.Add(p); Ids[p] = id = Paths.Count; }
                 return id;
@@ -192,7 +192,7 @@ namespace EPDM.Interop.epdm
         public static ViewState Get(string root, string path)
         {
             ViewState s;
-            lock (Gate) return Load(root).TryGetValue(Vp.Rel(root, path), out s) ? s : new ViewState();
+            lock (Gate) return Load(root).TryGetValue(ViewPath.Rel(root, path), out s) ? s : new ViewState();
         }
 
         public static void Update(string root, string path, Action<ViewState> change)
@@ -200,7 +200,7 @@ namespace EPDM.Interop.epdm
             lock (Gate)
             {
                 var all = Load(root);
-                string key = Vp.Rel(root, path);
+                string key = ViewPath.Rel(root, path);
                 ViewState s;
                 if (!all.TryGetValue(key, out s)) all[key] = s = new ViewState();
                 change(s);
@@ -212,7 +212,7 @@ namespace EPDM.Interop.epdm
                     lines.AddRange(e.Value.Comments.Select(c => Line(e.Key, "comment", c)));
                     lines.AddRange(e.Value.Vars.Select(v => Line(e.Key, "var:" + v.Key, v.Value)));
                 }
-                File.WriteAllLines(Vp.Combine(root, FileName), lines);
+                File.WriteAllLines(ViewPath.Combine(root, FileName), lines);
             }
         }
 
@@ -221,7 +221,7 @@ namespace EPDM.Interop.epdm
         private static Dictionary<string, ViewState> Load(string root)
         {
             var all = new Dictionary<string, ViewState>(StringComparer.OrdinalIgnoreCase);
-            string file = Vp.Combine(root, FileName);
+            string file = ViewPath.Combine(root, FileName);
             if (!File.Exists(file)) return all;
             foreach (string line in File.ReadAllLines(file))
             {
@@ -239,7 +239,7 @@ namespace EPDM.Interop.epdm
     }
 
     // Path helpers: every path is kept with backslashes and no trailing separator.
-    internal static class Vp
+    internal static class ViewPath
     {
         private static readonly char[] Seps = { '\\', '/' };
 
