@@ -46,8 +46,7 @@ namespace VaultMigrate.Pdm
                     {
                         var f = _src.GetFile(node.SourceFileId);
                         if (f == null) continue;
-                        object ver = f.CurrentVersion;
-                        bg.AddSelectionEx(v5, node.SourceFileId, node.SourceFolderId, ver);
+                        bg.AddSelectionEx(v5, node.SourceFileId, node.SourceFolderId, f.CurrentVersion);
                         n++;
                     }
                     catch (Exception ex)
@@ -145,7 +144,7 @@ namespace VaultMigrate.Pdm
             FileUtil.TryDeleteFile(dest);
             error = L.T("VM.Exec.ContentFailed")
                 + (copyError == null ? "" : "\r\n" + copyError)
-                + "\r\nlocal: " + (string.IsNullOrEmpty(localPath) ? "-" : (File.Exists(localPath) ? localSize.ToString() + " B " : "missing ")
+                + "\r\nlocal: " + (string.IsNullOrEmpty(localPath) ? "-" : (File.Exists(localPath) ? localSize + " B " : "missing ")
                     + localPath) + " | v" + version + " | locked: " + locked + " | folderId: " + node.SourceFolderId;
             return false;
         }
